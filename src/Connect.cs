@@ -27,6 +27,24 @@ namespace CryptNSendAddin
 
         #region IDTExtensibility2 Members
 
+        public void OnConnection(object application, Extensibility.ext_ConnectMode connectMode, object addInInst, ref Array custom)
+        {
+            try
+            {
+                _objOutlook = (Outlook.Application)application;
+                _objAddIn = addInInst;
+                _objOutlook.ItemSend += new Outlook.ApplicationEvents_11_ItemSendEventHandler(objOutlook_ItemSend);
+
+                _timerSendEncrypted = new System.Windows.Forms.Timer();
+                _timerSendEncrypted.Interval = 100;
+                _timerSendEncrypted.Tick += new EventHandler(timerSendEncrypted_Tick);
+            }
+            catch (Exception ex)
+            {
+                Helper.ShowExceptionMessage(ex);
+            }
+        }
+
         public void OnAddInsUpdate(ref Array custom) {}
         public void OnStartupComplete(ref Array custom) {}
         public void OnBeginShutdown(ref Array custom) {}
