@@ -194,6 +194,5 @@ namespace Microsoft.Office.Interop.Outlook
     public class PropertyAccessor : Dictionary<string, object>
     {
         public void SetProperty(string SchemaName, object Value) { this[SchemaName] = Value; }
-        public object GetProperty(string SchemaName) { return this[SchemaName]; }
     }
 }

@@ -1,9 +1,8 @@
-// Stand-in for the user's own SMTP server: on 127.0.0.1, STARTTLS (certificate smtp.pfx), AUTH PLAIN and
-// LOGIN, MAIL, RCPT, DATA, QUIT. It keeps each message with what it was sent with.
+// Stand-in for the user's own SMTP server: on 127.0.0.1, STARTTLS (certificate smtp.pfx), AUTH PLAIN,
+// MAIL, RCPT, DATA, QUIT. It keeps each message with what it was sent with.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -65,8 +64,6 @@ namespace OutlookHost
         {
             StreamReader reader = new StreamReader(stream);
             StreamWriter writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
-            Func<string, string> decode = text => Encoding.UTF8.GetString(Convert.FromBase64String(text));
-            Func<string, string> ask = prompt => { writer.WriteLine("334 " + prompt); return decode(reader.ReadLine()); };
             SmtpMessage message = null;
             string strUserName = null, strPassword = null;
             bool bSecure = false;
@@ -79,7 +76,7 @@ namespace OutlookHost
                 switch (words[0].ToUpperInvariant())
                 {
                     case "EHLO":
-                        strReply = bSecure ? "250-localhost\r\n250 AUTH PLAIN LOGIN" : "250-localhost\r\n250 STARTTLS";
+                        strReply = bSecure ? "250-localhost\r\n250 AUTH PLAIN" : "250-localhost\r\n250 STARTTLS";
                         break;
                     case "STARTTLS":
                         writer.WriteLine("220 Go ahead");
@@ -90,9 +87,9 @@ namespace OutlookHost
                         writer = new StreamWriter(ssl) { AutoFlush = true, NewLine = "\r\n" };
                         continue;
                     case "AUTH":
-                        string[] parts = words[1] == "PLAIN" ? decode(words[2]).Split('\0').Skip(1).ToArray() : new[] { ask("VXNlcm5hbWU6"), ask("UGFzc3dvcmQ6") };
-                        strUserName = parts[0];
-                        strPassword = parts[1];
+                        string[] parts = Encoding.UTF8.GetString(Convert.FromBase64String(words[2])).Split('\0');
+                        strUserName = parts[1];
+                        strPassword = parts[2];
                         strReply = "235 Authenticated";
                         break;
                     case "MAIL":

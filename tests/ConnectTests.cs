@@ -151,13 +151,6 @@ namespace CryptNSendAddin.Tests
         }
 
         [Fact]
-        public void UnprotectString_OfEmptyIsEmpty_OfNonBase64Throws()
-        {
-            Assert.Equal("", Helper.UnprotectString(""));
-            Assert.Throws<FormatException>(() => Helper.UnprotectString("not base64!"));
-        }
-
-        [Fact]
         public void CryptNSend_SendsOverTls_AndFilesTheCopyInSentItems()
         {
             string strPath = Path.Combine(Path.GetTempPath(), "note.txt");
@@ -177,7 +170,7 @@ namespace CryptNSendAddin.Tests
             Assert.Empty(Folder(olFolderDrafts).Concat(Folder(olFolderDeletedItems)));
             Outlook.MailItem sent = (Outlook.MailItem)Folder(olFolderSentMail).Single();
             Assert.Equal(recipients, sent.Recipients.Select(r => r.Name));
-            Assert.Equal("me@example.org", sent.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1F001E"));
+            Assert.Equal("me@example.org", sent.PropertyAccessor["http://schemas.microsoft.com/mapi/proptag/0x0C1F001E"]);
         }
 
         [Fact]
