@@ -498,10 +498,11 @@ namespace CryptNSendAddin
                 mailmsgEnc.Subject = mailitemOriginal.Subject;
 
                 // Only To, CC and BCC recipients are carried over. Any other recipient type is
-                // skipped.
+                // skipped. An Exchange user's Address is a directory name: its SMTP address is used.
                 foreach (Outlook.Recipient recipient in mailitemOriginal.Recipients)
                 {
-                    OpaqueMail.MailAddress mailaddrRecipient = new OpaqueMail.MailAddress(recipient.Address);
+                    Outlook.ExchangeUser exchangeUser = recipient.AddressEntry.GetExchangeUser();
+                    OpaqueMail.MailAddress mailaddrRecipient = new OpaqueMail.MailAddress(exchangeUser != null ? exchangeUser.PrimarySmtpAddress : recipient.Address);
                     switch (recipient.Type)
                     {
                         case (int)Outlook.OlMailRecipientType.olTo:
@@ -523,11 +524,11 @@ namespace CryptNSendAddin
 
                 foreach (Outlook.Attachment attachmentOriginal in mailitemOriginal.Attachments)
                 {
-                    // Each attachment goes into the temp folder under its display name, is added
-                    // to both the outgoing message and the copy, and is deleted in the finally
-                    // block. If one attachment fails, a message box is shown and the loop
-                    // continues without it.
-                    string strAttachmentPath = Path.Combine(strTempDir, attachmentOriginal.DisplayName);
+                    // Each attachment goes into the temp folder under its display name, with any
+                    // character a file name can't hold replaced by "_", is added to both the
+                    // outgoing message and the copy, and is deleted in the finally block. If one
+                    // attachment fails, a message box is shown and the loop continues without it.
+                    string strAttachmentPath = Path.Combine(strTempDir, string.Join("_", attachmentOriginal.DisplayName.Split(Path.GetInvalidFileNameChars())));
 
                     try
                     {

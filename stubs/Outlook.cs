@@ -172,7 +172,10 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    public class Recipient { public string Name, Address; public int Type; }
+    public class Recipient { public string Name, Address; public int Type; public AddressEntry AddressEntry = new AddressEntry(); }
+    // An Exchange user's recipient has a directory name, not an SMTP address, as its Address.
+    public class AddressEntry { public ExchangeUser GetExchangeUser() { return this as ExchangeUser; } }
+    public class ExchangeUser : AddressEntry { public string PrimarySmtpAddress; }
 
     public class Attachments : List<Attachment>
     {

@@ -155,8 +155,8 @@ namespace CryptNSendAddin.Tests
         {
             string strPath = Path.Combine(Path.GetTempPath(), "note.txt");
             File.WriteAllText(strPath, "attached text");
-            _draft.Attachments.Add(strPath, Outlook.OlAttachmentType.olByValue, null, "note.txt");
-            _draft.Recipients.Add("cc@example.org").Type = (int)Outlook.OlMailRecipientType.olCC;
+            _draft.Attachments.Add(strPath, Outlook.OlAttachmentType.olByValue, null, "Q1/Q2 note.txt");
+            _draft.Recipients.Add(new Outlook.Recipient { Name = "cc@example.org", Address = "/o=Example/cn=Recipients/cn=cc", Type = (int)Outlook.OlMailRecipientType.olCC, AddressEntry = new Outlook.ExchangeUser { PrimarySmtpAddress = "cc@example.org" } });
             _draft.Recipients.Add("bcc@example.org").Type = (int)Outlook.OlMailRecipientType.olBCC;
             _draft.BodyFormat = Outlook.OlBodyFormat.olFormatHTML;
             _draft.HTMLBody = "<p>Hi</p>";
@@ -166,11 +166,12 @@ namespace CryptNSendAddin.Tests
             string[] recipients = { "to@example.org", "cc@example.org", "bcc@example.org" };
             Assert.Equal(new object[] { true, "me@example.org", "secret" }, new object[] { message.Secure, message.UserName, message.Password });
             Assert.Equal(recipients, message.Recipients);
-            Assert.All(new[] { "Subject: Hello", "<p>Hi</p>", "note.txt" }, text => Assert.Contains(text, message.Text));
+            Assert.All(new[] { "Subject: Hello", "<p>Hi</p>", "Q1_Q2 note.txt" }, text => Assert.Contains(text, message.Text));
             Assert.Empty(Folder(olFolderDrafts).Concat(Folder(olFolderDeletedItems)));
             Outlook.MailItem sent = (Outlook.MailItem)Folder(olFolderSentMail).Single();
             Assert.Equal(recipients, sent.Recipients.Select(r => r.Name));
             Assert.Equal("me@example.org", sent.PropertyAccessor["http://schemas.microsoft.com/mapi/proptag/0x0C1F001E"]);
+            Assert.Equal("Q1/Q2 note.txt", sent.Attachments.Single().DisplayName);
         }
 
         [Fact]
