@@ -278,6 +278,7 @@ namespace CryptNSendAddin
                         formProgress.SentMailItem.Move(objSentItemsFolder);
                         Marshal.FinalReleaseComObject(formProgress.SentMailItem);
                     }
+                    formProgress.Dispose();
                 }
             }
         }
@@ -294,16 +295,16 @@ namespace CryptNSendAddin
                 lstAccounts.Add(account.SmtpAddress);
             }
 
-            FormConfiguration formConfig = new FormConfiguration(lstAccounts);
-            if (formConfig.ShowDialog() == DialogResult.OK)
-                return true;
+            using (FormConfiguration formConfig = new FormConfiguration(lstAccounts))
+                if (formConfig.ShowDialog() == DialogResult.OK)
+                    return true;
             return false;
         }
 
         protected void ShowAboutForm()
         {
-            FormAbout formAbout = new FormAbout();
-            formAbout.ShowDialog();
+            using (FormAbout formAbout = new FormAbout())
+                formAbout.ShowDialog();
         }  
 
         /// <summary>
@@ -342,18 +343,20 @@ namespace CryptNSendAddin
         {
             bSkipMessage = false;
 
-            FormConfirmation formConfirmation = new FormConfirmation(mode);
-            DialogResult result = formConfirmation.ShowDialog();
+            using (FormConfirmation formConfirmation = new FormConfirmation(mode))
+            {
+                DialogResult result = formConfirmation.ShowDialog();
 
-            if (result == DialogResult.OK)
-            {
-                bSkipMessage = formConfirmation.SkipConfirmation; 
-                return true;
-            }
-            else if (result == DialogResult.Yes)//encrypt message
-            {
-                bSkipMessage = formConfirmation.SkipConfirmation;
-                _timerSendEncrypted.Start();
+                if (result == DialogResult.OK)
+                {
+                    bSkipMessage = formConfirmation.SkipConfirmation; 
+                    return true;
+                }
+                else if (result == DialogResult.Yes)//encrypt message
+                {
+                    bSkipMessage = formConfirmation.SkipConfirmation;
+                    _timerSendEncrypted.Start();
+                }
             }
             return false;
         }
