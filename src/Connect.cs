@@ -136,8 +136,7 @@ namespace CryptNSendAddin
             IPictureDisp objPicture = null;
             try
             {
-                string strRibbonControlID = objRibbonControl.Id;
-                switch (strRibbonControlID)
+                switch (objRibbonControl.Id)
                 {
                     case "Outlook_Ribbon_Button_CryptNSend":
                         objPicture = ImageHelper.GetIPicture(Resources.CryptNSend);
